@@ -1,0 +1,36 @@
+using System.Drawing.Drawing2D;
+using System.Drawing.Text;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+
+using NAudio.CoreAudioApi;
+
+using Vortice.Direct3D;
+using Vortice.Direct3D11;
+using Vortice.DXGI;
+using Vortice.Mathematics;
+
+using Timer = System.Windows.Forms.Timer;
+
+namespace EduShareSender;
+
+/// <summary>
+/// How a session ended.
+/// </summary>
+internal enum Outcome
+{
+	/// <summary>The user ended it.</summary>
+	Stopped,
+	/// <summary>The board went away.</summary>
+	Lost,
+	/// <summary>Something threw.</summary>
+	Failed,
+	/// <summary>The board came back with another key.</summary>
+	KeyChanged,
+	/// <summary>The board turned encryption off mid-session.</summary>
+	NoLongerEncrypted,
+	/// <summary>Wanted private, the board only offers plain frames.</summary>
+	PlainOnly,
+	/// <summary>The window was closed.</summary>
+	Closed,
+}
