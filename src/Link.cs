@@ -4,6 +4,8 @@ using System.IO;
 using System.Text;
 using System.Threading;
 
+namespace EduShareEmisor;
+
 /// <summary>
 /// The frames of one connection: a 4-byte big-endian length, the kind, an 8-byte
 /// big-endian timestamp and the payload; and the text lines it begins with.

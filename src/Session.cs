@@ -10,6 +10,8 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
+namespace EduShareEmisor;
+
 /// <summary>
 /// One transmission to one whiteboard. A greeting line first, then the whiteboard's answer
 /// (<c>OK</c>, <c>NO</c> or <c>BUSY</c>), then length-prefixed frames (0 codec configuration,

@@ -29,8 +29,8 @@ internal sealed class Decoder : IDisposable {
             // The output type can only be chosen after the input type is set, because the MFT
             // lists its outputs based on the input.
             PickOutput();
-            transform.ProcessMessage(TMessageType.NotifyBeginStreaming, 0);
-            transform.ProcessMessage(TMessageType.NotifyStartOfStream, 0);
+            transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
+            transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         } catch {
             // The transform is released before rethrowing, because a failed constructor means
             // Dispose is never called.
@@ -162,7 +162,7 @@ internal sealed class Decoder : IDisposable {
     public void Dispose() {
         // EndStreaming can fail on an MFT that is already broken; that is ignored so the transform
         // is still released.
-        try { transform.ProcessMessage(TMessageType.NotifyEndStreaming, 0); }
+        try { transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0); }
         catch (SharpGen.Runtime.SharpGenException) { }
         transform.Dispose();
     }

@@ -1,4 +1,4 @@
-namespace EduShareSender;
+namespace EduShareEmisor;
 
 internal static class ApplicationConfiguration
 {

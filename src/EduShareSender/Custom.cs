@@ -2,11 +2,7 @@ using System.Drawing.Drawing2D;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-
-namespace EduShareSender;
+namespace EduShareEmisor;
 
 /// <summary>
 /// A fold-out card whose 44-unit header toggles a manual-connect body holding the address field,

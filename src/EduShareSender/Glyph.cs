@@ -2,11 +2,9 @@ using System.Drawing.Drawing2D;
 using System.Drawing.Text;
 using System.Runtime.CompilerServices;
 
-using Vortice.Mathematics;
-
 using Timer = System.Windows.Forms.Timer;
 
-namespace EduShareSender;
+namespace EduShareEmisor;
 
 /// <summary>
 /// Private-use code points drawn through an icon font by Draw.Icon.

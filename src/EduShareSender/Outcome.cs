@@ -5,14 +5,9 @@ using System.Runtime.CompilerServices;
 
 using NAudio.CoreAudioApi;
 
-using Vortice.Direct3D;
-using Vortice.Direct3D11;
-using Vortice.DXGI;
-using Vortice.Mathematics;
-
 using Timer = System.Windows.Forms.Timer;
 
-namespace EduShareSender;
+namespace EduShareEmisor;
 
 /// <summary>
 /// How a session ended.
