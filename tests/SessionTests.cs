@@ -44,9 +44,10 @@ public class SessionTests
 		Thread.Sleep(500);
 		// 640 de lado, 15 cuadros, 2000 kbps: captura y codificador nuevos, con su configuración.
 		board.Send((byte)'Q', 0x02, 0x80, 15, 0x07, 0xD0);
-		var size = TestBoard.Size(board.Until(Link.KindConfig));
+		var rebuilt = board.Collect([Link.KindConfig, Link.KindBitrate]);
+		var size = TestBoard.Size(rebuilt[Link.KindConfig]);
 		Assert.Equal(640, Math.Max(size.width, size.height));
-		Assert.Equal(2000u, BinaryPrimitives.ReadUInt32BigEndian(board.Until(Link.KindBitrate)));
+		Assert.Equal(2000u, BinaryPrimitives.ReadUInt32BigEndian(rebuilt[Link.KindBitrate]));
 		Assert.Contains("K 1 (salieron 1, no salieron 0)", File.ReadAllLines(Log).Last());
 
 		// Solo cambia el bitrate: llega el nuevo sin rehacer el codificador.
@@ -84,11 +85,22 @@ public class SessionTests
 	[Fact]
 	public void ChecksTheBoardsIdentity()
 	{
+		// Las otras pruebas ya dejaron confiada la clave de prueba: se empieza sin pizarras conocidas
+		// (el comando de pruebas pone la carpeta de datos en un lugar aparte).
+		File.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "EduShareEmisor", "pizarras.txt"));
 		var name = "Aula " + Guid.NewGuid();
 		Trust.Remember("00FF", name);
 		using (var board = new TestBoard(tls: true))
 		{
 			var (session, ended) = TestBoard.Begin(name);
+			// El emisor rechaza el certificado a mitad del saludo TLS de la pizarra.
+			try
+			{
+				board.Accept();
+			}
+			catch (IOException)
+			{
+			}
 			Assert.Equal(Outcome.KeyChanged, End(ended).Item1);
 			Assert.Equal(Trust.Fingerprint(TestBoard.Certificate), session.Key);
 		}

@@ -80,17 +80,27 @@ internal sealed class TestBoard : IDisposable
 		return (header[4], payload);
 	}
 
-	/// <summary>Lee hasta un marco de esa clase y da su contenido; las demás clases van en <paramref name="skipped"/>.</summary>
-	public byte[] Until(byte kind, List<byte> skipped = null)
+	/// <summary>
+	/// Lee marcos hasta ver todas esas clases, en cualquier orden, y da el último contenido de
+	/// cada una; las clases de los demás van en <paramref name="skipped"/>.
+	/// </summary>
+	public Dictionary<byte, byte[]> Collect(byte[] kinds, List<byte> skipped = null)
 	{
-		while (true)
+		var found = new Dictionary<byte, byte[]>();
+		var deadline = DateTime.UtcNow.AddSeconds(15);
+		while (!kinds.All(found.ContainsKey))
 		{
+			Assert.True(DateTime.UtcNow < deadline, "no llegó la clase de marco esperada");
 			var (k, payload) = Read();
-			if (k == kind)
-				return payload;
-			skipped?.Add(k);
+			if (kinds.Contains(k))
+				found[k] = payload;
+			else
+				skipped?.Add(k);
 		}
+		return found;
 	}
+
+	public byte[] Until(byte kind, List<byte> skipped = null) => Collect([kind], skipped)[kind];
 
 	/// <summary>El ancho y el alto del SPS de una configuración (el formato del codificador de stubs/Windows).</summary>
 	public static (int width, int height) Size(byte[] config)

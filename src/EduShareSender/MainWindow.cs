@@ -45,7 +45,7 @@ internal sealed class MainWindow : Form
 		StartPosition = FormStartPosition.CenterScreen;
 		using (Graphics g = CreateGraphics()) scale = g.DpiX / 96f;
 		title.Font = new Font(Font, FontStyle.Bold);
-		foreach (Control c in new Control[] { title, screenLabel, Sound, Mute, touchState }) c.Height = D(c == title ? 36 : 28);
+		foreach (Control c in new Control[] { title, screenLabel, Sound, Mute, touchState }) c.Height = D(c == title || c == touchState ? 36 : 28);
 		foreach (var (i, s) in Screen.AllScreens.Select((s, i) => (i, s)))
 		{
 			Screens.Items.Add($"Pantalla {i + 1} · {s.Bounds.Width} × {s.Bounds.Height}" + (s.Primary ? " (principal)" : ""));
@@ -247,7 +247,7 @@ internal sealed class MainWindow : Form
 
 	private void ShowTouch() => touchState.Text = Running?.Touching == true ? "Toques activados" : "Toques desactivados";
 
-	private void OnStop(object? sender, EventArgs e) => Running?.Stop();
+	internal void OnStop(object? sender, EventArgs e) => Running?.Stop();
 
 	/// <summary>
 	/// Shows how the transmission ended and, where something can be done, what.
