@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net.Security;
+using System.Runtime.ExceptionServices;
 
 namespace EduShareEmisor;
 
@@ -35,4 +36,36 @@ internal enum HighDpiMode
 internal sealed class SslClientAuthenticationOptions
 {
 	public string TargetHost { get; set; }
+}
+
+/// <summary>
+/// En Mono, una lectura o escritura de SslStream cuyo socket se cerró lanza el IOException o el
+/// ObjectDisposedException envuelto en un AggregateException. Éste lo lanza tal cual, como .NET
+/// Framework, para que los que esperan esas excepciones las reconozcan. Por el espacio de nombres, Session usa éste.
+/// </summary>
+internal sealed class SslStream(Stream inner, bool leaveOpen, RemoteCertificateValidationCallback check)
+	: System.Net.Security.SslStream(inner, leaveOpen, check)
+{
+	public override int Read(byte[] buffer, int offset, int count) => Unwrap(() => base.Read(buffer, offset, count));
+
+	public override int ReadByte() => Unwrap(base.ReadByte);
+
+	public override void Write(byte[] buffer, int offset, int count) => Unwrap(() =>
+	{
+		base.Write(buffer, offset, count);
+		return 0;
+	});
+
+	private static T Unwrap<T>(Func<T> io)
+	{
+		try
+		{
+			return io();
+		}
+		catch (AggregateException ex) when (ex.InnerException is IOException or ObjectDisposedException)
+		{
+			ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
+			throw;
+		}
+	}
 }

@@ -557,7 +557,7 @@ internal sealed class Session
 					}
 				}
 			}
-			catch (Exception ex) when (ex is IOException or ObjectDisposedException or AggregateException)
+			catch (Exception ex) when (ex is IOException or ObjectDisposedException)
 			{
 			}
 			// End of stream or a read error ends the attempt.

@@ -58,7 +58,7 @@ internal sealed class TestBoard : IDisposable
 		net.ReadTimeout = 10000;
 		if (secure != null)
 		{
-			var ssl = new SslStream(net);
+			var ssl = new System.Net.Security.SslStream(net);
 			ssl.AuthenticateAsServer(Certificate);
 			net = ssl;
 		}
