@@ -60,6 +60,23 @@ public class SessionTests
 		Assert.Equal((Outcome.Closed, "La pizarra cerró esta transmisión."), End(ended));
 	}
 
+	[Fact]
+	public void ReconnectsWhenTheLinkDrops()
+	{
+		using var board = new TestBoard(tls: true);
+		var (session, ended) = TestBoard.Begin("Aula " + Guid.NewGuid());
+		var status = new List<string>();
+		session.Status += status.Add;
+		board.Accept("OK");
+		board.Until(Link.KindFrame);
+		board.Drop();
+		board.Accept("OK");
+		board.Until(Link.KindFrame);
+		Assert.Contains("Se cortó la red. Reconectando…", status);
+		session.Stop();
+		Assert.Equal(Outcome.Stopped, End(ended).Item1);
+	}
+
 	[Theory]
 	[InlineData(new[] { "NO" }, "La pizarra rechazó la conexión.")]
 	[InlineData(new[] { "BUSY" }, "La pizarra ya está recibiendo otra transmisión.")]

@@ -69,6 +69,9 @@ internal sealed class TestBoard : IDisposable
 		Send(Encoding.ASCII.GetBytes(string.Concat(answer.Select(a => a + "\n"))));
 	}
 
+	/// <summary>Corta la conexión y sigue escuchando.</summary>
+	public void Drop() => client.Dispose();
+
 	public void Send(params byte[] command) => net.Write(command, 0, command.Length);
 
 	public (byte kind, byte[] payload) Read()
