@@ -20,8 +20,8 @@ internal sealed class AacEncoder : IDisposable {
         this.output = output;
         frameBytes = channels * 2;
         MFStartup(false);
-        transform = Choose();
         try {
+            transform = Choose();
             // Primero la salida: sin ella el codificador no acepta el tipo de entrada.
             using (var type = Type(Mf.Aac, rate, channels)) {
                 type.Set(Mf.AudioBytesPerSecond, BytesPerSecond);
@@ -32,8 +32,9 @@ internal sealed class AacEncoder : IDisposable {
             transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
             transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         } catch {
-            // Un constructor que falla no llega a Dispose: el transform se suelta aquí.
-            transform.Dispose();
+            // Un constructor que falla no llega a Dispose: el transform y Media Foundation se sueltan aquí.
+            transform?.Dispose();
+            MFShutdown();
             throw;
         }
     }
@@ -109,5 +110,6 @@ internal sealed class AacEncoder : IDisposable {
         try { transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0); }
         catch (SharpGen.Runtime.SharpGenException) { }
         transform.Dispose();
+        MFShutdown();
     }
 }

@@ -16,8 +16,8 @@ internal sealed class Decoder : IDisposable {
     public Decoder(Frame frame) {
         this.frame = frame;
         MFStartup(false);
-        transform = Choose();
         try {
+            transform = Choose();
             // LowLatency asks the MFT to emit each frame as soon as it is decoded instead of
             // holding frames for reordering.
             using (var attributes = transform.Attributes) attributes.Set(Mf.LowLatency, 1u);
@@ -32,9 +32,10 @@ internal sealed class Decoder : IDisposable {
             transform.ProcessMessage(TMessageType.MessageNotifyBeginStreaming, 0);
             transform.ProcessMessage(TMessageType.MessageNotifyStartOfStream, 0);
         } catch {
-            // The transform is released before rethrowing, because a failed constructor means
-            // Dispose is never called.
-            transform.Dispose();
+            // The transform is released and Media Foundation shut down before rethrowing, because
+            // a failed constructor means Dispose is never called.
+            transform?.Dispose();
+            MFShutdown();
             throw;
         }
     }
@@ -165,5 +166,6 @@ internal sealed class Decoder : IDisposable {
         try { transform.ProcessMessage(TMessageType.MessageNotifyEndStreaming, 0); }
         catch (SharpGen.Runtime.SharpGenException) { }
         transform.Dispose();
+        MFShutdown();
     }
 }

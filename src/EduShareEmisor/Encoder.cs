@@ -374,13 +374,15 @@ internal sealed class Encoder : IDisposable
         {
             // Hardware encoders are enumerated as asynchronous and software ones as synchronous.
             // That is why "hardware" doubles as the asynchronous flag.
-            foreach (var activate in Enumerate(hardware ? FlagHardware | FlagAsync | FlagSort : FlagSync | FlagSort))
+            var activations = Enumerate(hardware ? FlagHardware | FlagAsync | FlagSort : FlagSync | FlagSort);
+            foreach (var activate in activations)
             {
                 using (activate)
                 {
+                    IMFTransform? t = null;
                     try
                     {
-                        var t = activate.ActivateObject<IMFTransform>();
+                        t = activate.ActivateObject<IMFTransform>();
                         if (hardware)
                         {
                             // Sólo el de hardware es asincrónico, y hay que desbloquearlo antes de usarlo.
@@ -390,11 +392,18 @@ internal sealed class Encoder : IDisposable
                             attributes.Set(Mf.AsyncUnlock, 1u);
                         }
                         SetTypes(t, width, height, fps, kbps);
-                        return (t, hardware, activate.GetString(new Guid("314ffbae-5b41-4c95-9c19-4e7d586face3")));
+                        var name = activate.GetString(new Guid("314ffbae-5b41-4c95-9c19-4e7d586face3"));
+                        // Las activaciones que quedan sin probar también se sueltan.
+                        foreach (var rest in activations.SkipWhile(a => a != activate).Skip(1))
+                        {
+                            rest.Dispose();
+                        }
+                        return (t, hardware, name);
                     }
                     catch (SharpGen.Runtime.SharpGenException)
                     {
-                        // Hay máquinas con un codificador listado que no pasa la prueba completa; se prueba el que sigue.
+                        // Hay máquinas con un codificador listado que no pasa la prueba completa; se suelta y se prueba el que sigue.
+                        t?.Dispose();
                     }
                 }
             }
@@ -485,7 +494,13 @@ internal sealed class Encoder : IDisposable
             // The transform is released only when no thread can still be calling into it.
             if (listener?.IsAlive != true && !feeder.IsAlive)
             {
+                // El envoltorio de ICodecAPI tiene su propia referencia al codificador.
+                if (codec is not null)
+                {
+                    Marshal.ReleaseComObject(codec);
+                }
                 transform.Dispose();
+                MFShutdown();
             }
         }
         catch (SharpGen.Runtime.SharpGenException)

@@ -330,6 +330,7 @@ public static class MediaFactory {
     ];
 
     public static void MFStartup(bool lite = false) { }
+    public static void MFShutdown() { }
     public static IMFMediaType MFCreateMediaType() => new();
     public static IMFSample MFCreateSample() => new();
     public static IMFMediaBuffer MFCreateMemoryBuffer(int maxLength) => new(maxLength);
