@@ -243,7 +243,7 @@ internal sealed class Session
 		net.WriteTimeout = WriteMs;
 		// Escaping keeps spaces or line breaks in the machine name from breaking the one-line
 		// greeting.
-		net.Write(Encoding.ASCII.GetBytes("EDUSHARE 1 " + Uri.EscapeDataString(Environment.MachineName) + "\n"));
+		net.Write(Encoding.ASCII.GetBytes(Link.Hello + " " + Uri.EscapeDataString(Environment.MachineName) + "\n"));
 		Status?.Invoke("Esperando que la pizarra acepte…");
 
 		string answer;

@@ -104,7 +104,7 @@ internal sealed record Cause(string What, string Fix, string Technical) {
             "Revisa que esté encendida, con EduShare abierto, y conectada a la misma red que esta PC. " +
             "Si todo eso está bien, puede que el cortafuegos de esta PC o de la red no deje pasar la " +
             "conexión.",
-            $"Sin respuesta de EduShare en {address} (puertos {47243} y {47240})." +
+            $"Sin respuesta de EduShare en {address} (puertos {Link.SecurePort} y {Link.Port})." +
             (network != null ? "\r\nLo que dijo la red: " + network : ""));
 
     public string Report()
