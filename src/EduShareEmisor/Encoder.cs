@@ -21,7 +21,7 @@ internal sealed class Encoder : IDisposable
     const uint FlagAsync = 0x00000002; // asincrónico: recibe por eventos
     const uint FlagHardware = 0x00000004;
     const uint FlagSort = 0x00000040; // por prioridad, no por lo que diga la máquina
-    // Los códigos numéricos no son parte del del SDK de Vortice.
+    // Los códigos numéricos no son parte del SDK de Vortice.
     const int NeedInput = 601; // METransformNeedInput
     const int HaveOutput = 602; // METransformHaveOutput
     const int DrainComplete = 603; // METransformDrainComplete
@@ -110,7 +110,7 @@ internal sealed class Encoder : IDisposable
     {
         lock (gate)
         {
-            Buffer.BlockCopy(nv12, 0, latest!, 0, latest!.Length);
+            Buffer.BlockCopy(nv12, 0, latest, 0, latest.Length);
             fresh = any = true;
         }
         wake.Set();
@@ -219,9 +219,9 @@ internal sealed class Encoder : IDisposable
             // from the last sample actually taken.
             lastFed = Environment.TickCount64;
             // Se copia a memoria del sistema.
-            using var buffer = MFCreateMemoryBuffer(latest!.Length);
+            using var buffer = MFCreateMemoryBuffer(latest.Length);
             buffer.Lock(out var p, out _, out _);
-            Marshal.Copy(latest!, 0, p, latest.Length);
+            Marshal.Copy(latest, 0, p, latest.Length);
             buffer.Unlock();
             // Without CurrentLength the buffer reads as empty to the encoder.
             buffer.CurrentLength = latest.Length;
