@@ -53,7 +53,7 @@ static class Finder
             var deadline = Environment.TickCount64 + RoundMs;
             while (Environment.TickCount64 < deadline)
             {
-                var ready = sockets.Select(s => s.Item1).ToList();
+                var ready = sockets.Select(s => s.Socket).ToList();
                 // The timeout is in microseconds, so 100,000 is 100 ms. Select leaves in the list
                 // only the sockets that have data.
                 Socket.Select(ready, null, null, 100_000);
@@ -63,7 +63,7 @@ static class Finder
                 }
             }
         }
-        sockets.ForEach(s => s.Item1.Dispose());
+        sockets.ForEach(s => s.Socket.Dispose());
         return found.Values.OrderBy(p => p.Name).ToList();
     }
 
@@ -99,7 +99,7 @@ static class Finder
         return inert.Length <= MaxName ? inert : inert[..MaxName];
     }
 
-    static (Socket, IPAddress) Open((IPAddress Own, IPAddress Broadcast) local)
+    static (Socket Socket, IPAddress Broadcast) Open((IPAddress Own, IPAddress Broadcast) local)
     {
         var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp) { EnableBroadcast = true };
         // Binding to each interface's own address makes the broadcast leave through that
