@@ -29,7 +29,7 @@ internal sealed class Session
 	/// <summary>What this transmits.</summary>
 	private sealed record Quality(int LongSide, int Fps, int Kbps);
 
-	private readonly Options o;
+	private readonly Options options;
 	private const int ConnectMs = 4000;
 	private const int WriteMs = 5000;
 	/// <summary>How long to wait for a whiteboard's answer.</summary>
@@ -83,7 +83,7 @@ internal sealed class Session
 
 	public Session(Options options)
 	{
-		o = options;
+		this.options = options;
 	}
 
 	public event Action<string> Status;
@@ -204,7 +204,7 @@ internal sealed class Session
 			if (!streamed && !everStreamed)
 			{
 				// Nothing has streamed yet: a whiteboard that does not answer is not retried.
-				Cause = Cause.NoAnswer(o.Address, network);
+				Cause = Cause.NoAnswer(options.Address, network);
 				message = Cause.What + " Revisa que tenga EduShare abierto.";
 				outcome = Outcome.Failed;
 				break;
@@ -268,21 +268,21 @@ internal sealed class Session
 
 		// The identity is stored only once the whiteboard has accepted.
 		if (Key is not null)
-			Trust.Remember(Key, o.Name);
+			Trust.Remember(Key, options.Name);
 
 		var link = new Link(net);
-		var touch = Touch.Start(o.Screen);
+		var touch = Touch.Start(options.Screen);
 		// The flags are ORed into one byte; fingers, quality and AAC together give 1|2|4 = 7.
 		link.Send(Link.KindAble, 0, new[] { (byte)((touch ? Link.AbleFingers : 0)
-			| Link.AbleQuality | (o.Sound ? Link.AbleAac : 0)) });
+			| Link.AbleQuality | (options.Sound ? Link.AbleAac : 0)) });
 		var clock = Stopwatch.StartNew();
 		StartAlive(link);
 		var failed = false;
 
 		// Sound and video share one clock in microseconds, so the whiteboard can line them up.
-		var sound = o.Sound ? new Audio(
+		var sound = options.Sound ? new Audio(
 			(kind, frame) => link.Send(kind, clock.ElapsedMilliseconds * 1000, frame),
-			o.MutePc) : null;
+			options.MutePc) : null;
 		try
 		{
 			audio = sound;
@@ -300,7 +300,7 @@ internal sealed class Session
 				Encoder coder = null;
 				// Cleared before the capture exists, since its failure callback sets it.
 				restart = false;
-				var capture = new ScreenCapture(o.Screen, policy.LongSide, policy.Fps,
+				var capture = new ScreenCapture(options.Screen, policy.LongSide, policy.Fps,
 					nv12 => coder?.Push(nv12), () => { restart = true; rebuild.Set(); },
 					Environment.GetCommandLineArgs().Contains("--sin-tarjeta"));
 				Warning = Cause.Fallback(capture);
@@ -417,7 +417,7 @@ internal sealed class Session
 		var connected = false;
 		try
 		{
-			connected = client.ConnectAsync(o.Address, Link.SecurePort).Wait(ConnectMs, stop.Token);
+			connected = client.ConnectAsync(options.Address, Link.SecurePort).Wait(ConnectMs, stop.Token);
 		}
 		catch (AggregateException)
 		{
@@ -442,16 +442,16 @@ internal sealed class Session
 
 		client.Dispose();
 		client = tcp = new TcpClient { NoDelay = true };
-		if (!client.ConnectAsync(o.Address, Link.Port).Wait(ConnectMs, stop.Token))
+		if (!client.ConnectAsync(options.Address, Link.Port).Wait(ConnectMs, stop.Token))
 			throw new IOException("sin respuesta");
 		// A whiteboard already known by identity that now answers only in plain TCP is refused,
 		// not downgraded.
-		if (Key != null || Trust.ByName(o.Name) != null)
+		if (Key != null || Trust.ByName(options.Name) != null)
 		{
 			rejected = "cifrado";
 			return (null, false);
 		}
-		if (!o.AllowPlain)
+		if (!options.AllowPlain)
 		{
 			rejected = "plano";
 			return (null, false);
@@ -468,7 +468,7 @@ internal sealed class Session
 	{
 		var key = Trust.Fingerprint(certificate);
 		var known = Key == null
-			? Trust.ByKey(key) != null || Trust.ByName(o.Name) == null
+			? Trust.ByKey(key) != null || Trust.ByName(options.Name) == null
 			: key == Key;
 		Key = key;
 		if (known)
