@@ -1,6 +1,4 @@
 using System.Drawing.Drawing2D;
-using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 
 namespace EduShareEmisor;
 

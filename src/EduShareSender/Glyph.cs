@@ -1,9 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Runtime.CompilerServices;
-
-using Timer = System.Windows.Forms.Timer;
-
 namespace EduShareEmisor;
 
 /// <summary>

@@ -1,12 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Text;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-
-using NAudio.CoreAudioApi;
-
-using Timer = System.Windows.Forms.Timer;
-
 namespace EduShareEmisor;
 
 /// <summary>
