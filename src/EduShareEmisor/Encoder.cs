@@ -392,13 +392,12 @@ internal sealed class Encoder : IDisposable
                             attributes.Set(Mf.AsyncUnlock, 1u);
                         }
                         SetTypes(t, width, height, fps, kbps);
-                        var name = activate.GetString(new Guid("314ffbae-5b41-4c95-9c19-4e7d586face3"));
                         // Las activaciones que quedan sin probar también se sueltan.
                         foreach (var rest in activations.SkipWhile(a => a != activate).Skip(1))
                         {
                             rest.Dispose();
                         }
-                        return (t, hardware, name);
+                        return (t, hardware, activate.GetString(new Guid("314ffbae-5b41-4c95-9c19-4e7d586face3")));
                     }
                     catch (SharpGen.Runtime.SharpGenException)
                     {
